@@ -121,6 +121,13 @@ namespace WhatsAppLib.Tests
             Assert.True(await baileys.Logout());
             Assert.Equal(0, await Code(baileys));
             Assert.False(await baileys.SendMessage("+966500000000", "hello"));
+
+            // Connecting again shows the new session's QR, not the old one.
+            var oldQr = baileys.qr;
+            var connect = baileys.Connect();
+            await QrShown(baileys);
+            Assert.NotEqual(oldQr, baileys.qr);
+            await Link(baileys, connect);
         }
     }
 }

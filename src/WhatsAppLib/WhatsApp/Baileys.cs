@@ -36,6 +36,7 @@ namespace WhatsApp
             string status="";
             ConnectionStatus = false;
             ConnectionStatusDesc = "";
+            qr = "";
             using (var client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Add("x-api-key", _token);
