@@ -214,9 +214,9 @@ namespace WhatsApp
                     client.DefaultRequestHeaders.Add("x-api-key", _token);
                     client.DefaultRequestHeaders.Add("x-client-name",_instanceId.Trim());// عند الحاجة لتحديد client
 
-                    string statusUrl = $"{_apiUrl}/tenants/{_instanceId}/logout";
+                    string logoutUrl = $"{_apiUrl}/tenants/{_instanceId}/logout";
 
-                    HttpResponseMessage response = await client.PostAsync(statusUrl, null);
+                    HttpResponseMessage response = await client.PostAsync(logoutUrl, null);
                     string result = await response.Content.ReadAsStringAsync();
                     JObject _Result = JObject.Parse(result);
                     Status = _Result["ok"] != null ? Convert.ToBoolean(_Result["ok"]) : false;
