@@ -42,7 +42,7 @@ namespace WhatsApp
                 client.DefaultRequestHeaders.Add("x-api-key", _token);
                 client.DefaultRequestHeaders.Add("x-client-name", _instanceId.Trim());
                 
-                HttpResponseMessage startResp = await client.PostAsync($"{_apiUrl}/tenants/{_instanceId}/session/start", null);
+                await client.PostAsync($"{_apiUrl}/tenants/{_instanceId}/session/start", null);
                 // ✅ انتظر حتى تصبح الحالة READY
                 do
                 {
@@ -106,7 +106,6 @@ namespace WhatsApp
                 }
                 catch (Exception err)
                 {
-                    string Err = err.ToString();
                 }
                 
             }
@@ -193,12 +192,9 @@ namespace WhatsApp
             }
             catch (Exception e)
             {
-                var Exp = e.ToString();
             }
 
-            return new JObject(
-            new JObject() { ["Code"] = Code, ["Msg"] = _Msg}
-            );
+            return new JObject() { ["Code"] = Code, ["Msg"] = _Msg};
 
         }
         
