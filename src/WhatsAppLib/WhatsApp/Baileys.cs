@@ -43,12 +43,12 @@ namespace WhatsApp
                 client.DefaultRequestHeaders.Add("x-client-name", _instanceId.Trim());
                 
                 await client.PostAsync($"{_apiUrl}/tenants/{_instanceId}/session/start", null);
-                // ✅ انتظر حتى تصبح الحالة READY
+                // انتظر حتى تصبح الحالة READY
                 do
                 {
                     await Task.Delay(1000); // تأخير قصير
 
-                    // 3. جلب الحالة
+                    // جلب الحالة
                     string statusResp = await client.GetStringAsync($"{_apiUrl}/tenants/{_instanceId}/session/status");
                     JObject jsonStatus = JObject.Parse(statusResp);
                     status = jsonStatus["status"].ToString();
@@ -57,7 +57,7 @@ namespace WhatsApp
 
                     if (status == "QR")
                     {
-                        // 4. جلب QR
+                        // جلب QR
                         string qrResp = await client.GetStringAsync($"{_apiUrl}/tenants/{_instanceId}/session/qr");
                         JObject jsonQR = JObject.Parse(qrResp);
                         qr = jsonQR["qr"].ToString();
